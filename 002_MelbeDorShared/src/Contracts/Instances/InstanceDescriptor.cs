@@ -11,7 +11,7 @@ public sealed record InstanceDescriptor(
     string MinecraftVersion,
     ModLoaderDescriptor ModLoader,
     string PackRevision,
-    PackDescriptor? Pack = null,
+    PackManifest? Pack = null,
     string? PackName = null,
     string? PackVersion = null,
     ServerStatusDescriptor? ServerStatus = null);
