@@ -1,0 +1,23 @@
+using System.Runtime.Versioning;
+using Microsoft.Win32;
+
+namespace MelbeDor.Bootstrapper;
+
+/// <summary>Records the per-user install with Windows so it shows among the installed apps.</summary>
+[SupportedOSPlatform("windows")]
+internal static class WindowsIntegration
+{
+    private const string UninstallKey = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\MelbeDor Launcher";
+
+    public static void Register(string install, string version)
+    {
+        // The entry lives under HKEY_CURRENT_USER because the install is per user and needs no
+        // administrator rights; writing it again on a re-run updates the version in place.
+        using var key = Registry.CurrentUser.CreateSubKey(UninstallKey, writable: true);
+        key.SetValue("DisplayName", "MelbeDor Launcher");
+        key.SetValue("DisplayVersion", version);
+        key.SetValue("Publisher", "MelbeDor");
+        key.SetValue("InstallLocation", install);
+        key.SetValue("DisplayIcon", Path.Combine(install, "MelbeDor.Client.exe"));
+    }
+}
