@@ -3,7 +3,7 @@ using Microsoft.Win32;
 
 namespace MelbeDor.Bootstrapper;
 
-/// <summary>Records the per-user install with Windows so it shows among the installed apps.</summary>
+/// <summary>Records the per-user install with Windows as an entry of its uninstall list.</summary>
 [SupportedOSPlatform("windows")]
 internal static class WindowsIntegration
 {
