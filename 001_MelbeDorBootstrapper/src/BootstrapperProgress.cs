@@ -224,12 +224,14 @@ internal sealed class BootstrapperProgress : IDisposable
             // full timeout.
             ready.Set();
 
-            // The loop ends when GetMessageW returns 0 after the close message destroys the
-            // window, or -1 on error; the icons are freed only after that.
+            // The loop ends once the posted close message has destroyed the window, as nothing
+            // posts a quit message for it, or when GetMessageW returns -1 on error; the icons are
+            // freed only after that.
             while (GetMessageW(out var message, 0, 0, 0) > 0)
             {
                 _ = TranslateMessage(ref message);
                 _ = DispatchMessageW(ref message);
+                if (message.Id == WmClose) break;
             }
             if (largeIcon != 0) _ = DestroyIcon(largeIcon);
             if (smallIcon != 0) _ = DestroyIcon(smallIcon);

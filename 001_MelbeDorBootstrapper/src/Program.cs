@@ -155,8 +155,9 @@ internal static class Program
         catch
         {
             // After the move, any later failure such as registration or a launcher that won't
-            // start removes the new install, leaving nothing half-registered.
+            // start removes the new install and its entry, leaving nothing half-registered.
             if (installed && Directory.Exists(install)) Directory.Delete(install, recursive: true);
+            if (installed && OperatingSystem.IsWindows()) WindowsIntegration.Unregister();
             throw;
         }
         finally

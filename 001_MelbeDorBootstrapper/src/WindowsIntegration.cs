@@ -20,4 +20,8 @@ internal static class WindowsIntegration
         key.SetValue("InstallLocation", install);
         key.SetValue("DisplayIcon", Path.Combine(install, "MelbeDor.Client.exe"));
     }
+
+    /// <summary>Removes the entry, if any, once its install folder is gone.</summary>
+    public static void Unregister() =>
+        Registry.CurrentUser.DeleteSubKeyTree(UninstallKey, throwOnMissingSubKey: false);
 }
