@@ -12,6 +12,14 @@ namespace MelbeDor.UpdateServer;
 /// </summary>
 public static class UpdateServerStub
 {
+    /// <summary>The development signing key, copied beside the built stand-in.</summary>
+    public static ECDsa DevelopmentKey()
+    {
+        var key = ECDsa.Create();
+        key.ImportFromPem(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "development-key.pem")));
+        return key;
+    }
+
     public static WebApplication Create(string url, string launcherFolder, ECDsa key)
     {
         using var zip = new MemoryStream();

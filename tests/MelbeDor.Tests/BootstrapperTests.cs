@@ -19,13 +19,6 @@ public sealed class BootstrapperTests : IDisposable
 
     public void Dispose() => Directory.Delete(home, true);
 
-    private static ECDsa DevelopmentKey()
-    {
-        var key = ECDsa.Create();
-        key.ImportFromPem(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "development-key.pem")));
-        return key;
-    }
-
     private async Task<(int Code, string Output)> RunAsync(ECDsa signingKey, params string[] args)
     {
         // The stand-in launcher is built beside the tests; its files make the served package.
@@ -66,7 +59,7 @@ public sealed class BootstrapperTests : IDisposable
         // A folder holding only the user's settings has no launcher installed yet.
         Directory.CreateDirectory(Install);
         File.WriteAllText(Path.Combine(Install, "launcher.settings.json"), "{\"Theme\":\"dark\"}");
-        using var key = DevelopmentKey();
+        using var key = UpdateServerStub.DevelopmentKey();
         var (code, output) = await RunAsync(key);
         if (RefusedArchitecture(code, output)) return;
         Assert.Equal(0, code);
@@ -81,7 +74,7 @@ public sealed class BootstrapperTests : IDisposable
     [Fact]
     public async Task InstallOnlyDoesNotStartTheLauncher()
     {
-        using var key = DevelopmentKey();
+        using var key = UpdateServerStub.DevelopmentKey();
         var (code, output) = await RunAsync(key, "--install-only");
         if (RefusedArchitecture(code, output)) return;
         Assert.Equal(0, code);
@@ -93,7 +86,7 @@ public sealed class BootstrapperTests : IDisposable
     [Fact]
     public async Task InstalledLauncherIsStartedWithoutDownloading()
     {
-        using var key = DevelopmentKey();
+        using var key = UpdateServerStub.DevelopmentKey();
         await RunAsync(key, "--install-only");
         var (code, output) = await RunAsync(key);
         if (RefusedArchitecture(code, output)) return;
