@@ -4,4 +4,4 @@
 set -e
 cd "$(dirname "$0")/.."
 dotnet publish stubs/MelbeDor.Client -c Release -o stubs/out/launcher
-exec dotnet run --project stubs/UpdateServer -- "$PWD/stubs/out/launcher" "$PWD/001_MelbeDorBootstrapper/Settings.json"
+exec dotnet run --project stubs/UpdateServer -- "$PWD/stubs/out/launcher" "$PWD/MelbeDor.Bootstrapper/Settings.json"
