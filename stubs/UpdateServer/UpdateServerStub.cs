@@ -2,6 +2,7 @@ using System.IO.Compression;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
+using System.Text.Json;
 using MelbeDor.Shared.Updates;
 
 namespace MelbeDor.UpdateServer;
@@ -19,6 +20,10 @@ public static class UpdateServerStub
         key.ImportFromPem(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "development-key.pem")));
         return key;
     }
+
+    /// <summary>The update server address in the setup program's Settings.json.</summary>
+    public static string ApiBaseUrl(Stream settings) =>
+        JsonDocument.Parse(settings).RootElement.GetProperty("ApiBaseUrl").GetString()!;
 
     public static WebApplication Create(string url, string launcherFolder, ECDsa key)
     {

@@ -2,7 +2,6 @@ using System.Diagnostics;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
-using System.Text.Json;
 using MelbeDor.UpdateServer;
 
 namespace MelbeDor.Tests;
@@ -27,8 +26,7 @@ public sealed class BootstrapperTests : IDisposable
         foreach (var name in new[] { "MelbeDor.Client", "MelbeDor.Client.dll", "MelbeDor.Client.runtimeconfig.json" })
             File.Copy(Path.Combine(AppContext.BaseDirectory, name), Path.Combine(launcher, name), true);
         using var settings = Assembly.Load("MelbeDor.Bootstrapper").GetManifestResourceStream("MelbeDor.Bootstrapper.Settings.json")!;
-        var url = JsonDocument.Parse(settings).RootElement.GetProperty("ApiBaseUrl").GetString()!;
-        await using var server = UpdateServerStub.Create(url, launcher, signingKey);
+        await using var server = UpdateServerStub.Create(UpdateServerStub.ApiBaseUrl(settings), launcher, signingKey);
         await server.StartAsync();
         var start = new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "MelbeDor.Bootstrapper"), args)
         {
