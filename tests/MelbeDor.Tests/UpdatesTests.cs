@@ -25,7 +25,7 @@ public class LauncherReleasesTests
     [InlineData("1.02.3", "linux-x64", 1024, 'a', 64)]
     [InlineData("1.2.3", "osx-x64", 1024, 'a', 64)]
     [InlineData("1.2.3", "linux-x64", 0, 'a', 64)]
-    [InlineData("1.2.3", "linux-x64", (1L << 30) + 1, 'a', 64)]
+    [InlineData("1.2.3", "linux-x64", LauncherReleases.MaximumArchiveSize + 1, 'a', 64)]
     [InlineData("1.2.3", "linux-x64", 1024, 'a', 63)]
     [InlineData("1.2.3", "linux-x64", 1024, 'g', 64)]
     public void ValidateRefusesBadMetadata(string version, string runtime, long size, char hex, int length) =>
